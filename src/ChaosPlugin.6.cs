@@ -27,18 +27,6 @@ using Random = UnityEngine.Random;
 
 namespace V1Boom
 {
-    enum ChaosMode { Chill, Normal, Hell, Nightmare, Custom }
-    /// <summary>
-    /// Nine anchor points in three rows of three; a HudElem measures its X and Y offsets from one
-    /// of these.
-    /// </summary>
-    enum HudCorner
-    {
-        TopLeft, TopCenter, TopRight,
-        MiddleLeft, Center, MiddleRight,
-        BottomLeft, BottomCenter, BottomRight
-    }
-
     public partial class ChaosPlugin : BaseUnityPlugin
     {
         bool chaosEnabled = true, autoMode = true, showBar = true, trialsOn = true;
@@ -166,7 +154,6 @@ namespace V1Boom
         class RageNote { public string Label; public float Delta, Born; }
 
         // ---------------- trials ----------------
-        enum TrialKind { Combo, Kill, LowHp, NoHit }
         class Trial
         {
             public TrialKind Kind;

@@ -3,7 +3,7 @@
  * IMGUI whose opacity eases toward 0.55 while On is set and back to zero otherwise, using unscaled
  * time so the fade still runs while game time is frozen.
  */
-using System; using System.Collections; using System.Collections.Generic; using System.Linq; using System.Reflection; using UnityEngine; using UnityEngine.SceneManagement; using HarmonyLib; using BepInEx; using MovementFixer; using PluginConfig.API; using PluginConfig.API.Decorators; using PluginConfig.API.Fields;
+using System; using System.Collections; using System.Collections.Generic; using System.Linq; using System.Reflection; using UnityEngine; using UnityEngine.SceneManagement; using HarmonyLib; using BepInEx; using PluginConfig.API; using PluginConfig.API.Decorators; using PluginConfig.API.Fields;
 
 namespace V1Boom
 {
