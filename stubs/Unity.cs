@@ -211,6 +211,7 @@ namespace UnityEngine
         public static int Clamp(int v, int a, int b) => v < a ? a : v > b ? b : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Min(float a, float b) => a < b ? a : b;
+        public static float Min(params float[] v) => v.Min();
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
@@ -362,7 +363,7 @@ namespace UnityEngine
             for (int i = 0; i < Math.Min(c.Length, pixels.Length); i++)
                 pixels[i] = new Color(c[i].r / 255f, c[i].g / 255f, c[i].b / 255f, c[i].a / 255f);
         }
-        public void Apply() { }
+        public void Apply(bool updateMipmaps = true) { }
     }
 
     // Plain: accepts PNG data and takes its size from the header; the pixels are not decoded.
