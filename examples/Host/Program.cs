@@ -79,7 +79,7 @@ static class Program
     {
         level = SceneManager.GetActiveScene().name;
         var player = new GameObject("Player");
-        foreach (var t in new[] { typeof(NewMovement), typeof(GunControl), typeof(FistControl), typeof(HookArm), typeof(Revolver), typeof(Shotgun), typeof(Nailgun) })
+        foreach (var t in new[] { typeof(NewMovement), typeof(GunControl), typeof(FistControl), typeof(HookArm), typeof(Revolver), typeof(Shotgun), typeof(Nailgun), typeof(Railcannon), typeof(RocketLauncher) })
             player.AddComponent(t);
         player.transform.position = new Vector3(0, 1, 0);
         new GameObject("Main Camera").AddComponent<Camera>();
