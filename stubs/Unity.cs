@@ -28,7 +28,8 @@ namespace UnityEngine
         static int nextId = 1;
         int id = nextId++;
         internal bool destroyed;
-        public string name = "";
+        string ownName = "";
+        public virtual string name { get => ownName; set => ownName = value; }
         public HideFlags hideFlags;
 
         public int GetInstanceID() => id;
@@ -130,6 +131,7 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject;
+        public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public Transform transform => gameObject.transform;
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();

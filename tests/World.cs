@@ -30,7 +30,13 @@ sealed class World
         Time.timeScale = 1f;
         Physics.gravity = new Vector3(0f, -9.81f, 0f);
         UnityEngine.Random.InitState(7);
-        if (!registered) { registered = true; GameAssets.Register(); }
+        if (!registered)
+        {
+            registered = true;
+            GameAssets.Register();
+            foreach (string a in new[] { "Jump|<Keyboard>/space", "Slide|<Keyboard>/leftCtrl", "Dodge|<Keyboard>/leftShift" })
+                new InputAction(a.Split('|')[0], a.Split('|')[1]).Enable();
+        }
         SceneManager.LoadScene(scene);
         Config = Path.Combine(Path.GetTempPath(), "v1chaos-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Config);
@@ -41,7 +47,7 @@ sealed class World
         foreach (Type t in new[] { typeof(GunControl), typeof(FistControl), typeof(HookArm), typeof(Revolver), typeof(Shotgun) }) pl.AddComponent(t);
         pl.transform.position = new Vector3(0f, 1f, 0f);
         var game = new GameObject("Game");
-        foreach (Type t in new[] { typeof(StatsManager), typeof(PrefsManager), typeof(OptionsManager), typeof(MusicManager), typeof(ColorBlindSettings) }) game.AddComponent(t);
+        foreach (Type t in new[] { typeof(StatsManager), typeof(PrefsManager), typeof(OptionsManager), typeof(MusicManager), typeof(WeaponCharges), typeof(ColorBlindSettings), typeof(ColorBlindGet) }) game.AddComponent(t);
         for (int i = 0; i < 4; i++) Enemy("Filth", new Vector3(-9f + 6f * i, 0f, 20f));
         Console.SetOut(log);
         Plugin = new GameObject("BepInEx_Manager").AddComponent<ChaosPlugin>();
@@ -94,15 +100,18 @@ sealed class World
         return this;
     }
 
-    // Switches every effect off but the named ones, clears the room and presses K.
+    // Switches every effect off but the named ones, clears the room and presses K, which fires the first.
     public void Fire(params string[] names)
     {
+        object first = null;
         foreach (object e in (IEnumerable)Get("effects"))
         {
             string n = Traverse.Create(e).Field("Name").GetValue<string>();
             Set("fx_" + Slug(n), Array.IndexOf(names, n) >= 0);
+            if (n == names[0]) first = e;
         }
         Press("l");
+        ((IList)Get("forced")).Add(first);
         Put("heat", 0f);
         Put("lastTier", 0);
         Put("last", null);
