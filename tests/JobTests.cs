@@ -131,7 +131,7 @@ public class JobTests
     [Fact]
     public void RageRisesWithKillsFallsOnDeathAndIsSaved()
     {
-        var w = new World(before: dir => File.WriteAllText(Path.Combine(dir, "V1Chaos_rage.txt"), "meter=120\ndeaths=2\n"));
+        var w = new World(save: "meter=120\ndeaths=2\n");
         Assert.Equal(2, w.Get<int>("RageLevel"));
         foreach (var e in w.Enemies.Take(3)) e.InstaKill();
         w.Step(7f);
@@ -140,7 +140,7 @@ public class JobTests
         w.Step(0.5f);
         Assert.Contains("RAGE -124.5 DEATH -> 0", w.Log);
         Assert.Contains("RAGE 1", World.Hud + w.Get<string>("banner"));
-        string save = File.ReadAllText(Path.Combine(w.Config, "V1Chaos_rage.txt"));
+        string save = File.ReadAllText(w.SavePath);
         Assert.Contains("meter=0", save);
         Assert.Contains("deaths=3", save);
     }
@@ -148,7 +148,7 @@ public class JobTests
     [Fact]
     public void RageRankAndMenuReset()
     {
-        var w = new World(before: dir => File.WriteAllText(Path.Combine(dir, "V1Chaos_rage.txt"), "meter=60\n"));
+        var w = new World(save: "meter=60\n");
         new GameObject("FinalRank").AddComponent<FinalRank>().totalRank = "<b>P</b>";
         w.Step(1.1f);
         Assert.Contains("RANK: read P -> 50", w.Log);
@@ -163,7 +163,7 @@ public class JobTests
     [Fact]
     public void TrialStartsAtRageTwoAndIsWonByKills()
     {
-        var w = new World(before: dir => File.WriteAllText(Path.Combine(dir, "V1Chaos_rage.txt"), "meter=150\n"));
+        var w = new World(save: "meter=150\n");
         w.Step(10f);
         w.Put("trialTimer", 0f);
         w.Step(0.1f);

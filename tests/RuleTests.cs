@@ -10,14 +10,12 @@ using Xunit;
 
 public class RuleTests
 {
-    static object Fx(World w, string name) => ((IEnumerable)w.Get("effects")).Cast<object>().First(e => Traverse.Create(e).Field("Name").GetValue<string>() == name);
-    static string NameOf(object e) => Traverse.Create(e).Field("Name").GetValue<string>();
-    static bool Allowed(World w, string name, float room) => (bool)w.Call("Allowed", Fx(w, name), room);
+    static bool Allowed(World w, string name, float room) => (bool)w.Call("Allowed", w.Effect(name), room);
 
     [Fact]
     public void TiersWaitForTheirLevelGraceAndAnotherNastyPick()
     {
-        var w = new World(before: dir => File.WriteAllText(Path.Combine(dir, "V1Chaos_rage.txt"), "meter=300\n"));
+        var w = new World(save: "meter=300\n");
         w.Set("difficulty", "Custom");
         w.Set("rage_max", 4);
         Assert.Equal(3, w.Get<int>("RageLevel"));
@@ -45,9 +43,9 @@ public class RuleTests
         Assert.Equal(5f - 2f - 1.5f, (float)w.Call("RoomLeft"), 3);
         w.Press("l");
         w.Put("heat", 0f);
-        var seen = Enumerable.Range(0, 2).Select(_ => { object e = w.Call("PickEffect"); Traverse.Create(e).Field("UsedInCycle").SetValue(true); w.Put("last", e); return NameOf(e); }).ToList();
+        var seen = Enumerable.Range(0, 2).Select(_ => { object e = w.Call("PickEffect"); Traverse.Create(e).Field("UsedInCycle").SetValue(true); w.Put("last", e); return World.NameOf(e); }).ToList();
         Assert.Equal(2, seen.Distinct().Count());
-        Assert.Contains(NameOf(w.Call("PickEffect")), new[] { "MOON GRAVITY", "MEGA JUMP", "HEAVY GRAVITY" });
+        Assert.Contains(World.NameOf(w.Call("PickEffect")), new[] { "MOON GRAVITY", "MEGA JUMP", "HEAVY GRAVITY" });
     }
 
     [Fact]
@@ -56,14 +54,14 @@ public class RuleTests
         var w = new World().Unlocked();
         w.Fire("WEAPON JAM");
         w.Press("l");
-        ((IList)w.Get("forced")).Add(Fx(w, "WEAPON JAM"));
+        ((IList)w.Get("forced")).Add(w.Effect("WEAPON JAM"));
         w.Put("lastTier", 0);
         w.Put("heat", 0f);
         w.Press("k");
         Assert.Contains("INCOMING: WEAPON JAM", World.Hud);
         Assert.Equal(0, w.Actives);
         w.Press("k");
-        Assert.Equal("WEAPON JAM", NameOf(w.Get("pendingFx")));
+        Assert.Equal("WEAPON JAM", World.NameOf(w.Get("pendingFx")));
         w.Step(0.85f);
         Assert.Equal(1, w.Actives);
         Assert.Null(w.Get("pendingFx"));
@@ -96,7 +94,7 @@ public class RuleTests
     [Fact]
     public void SaveFileSkipsBrokenLinesAndRoundTrips()
     {
-        var w = new World(before: dir => File.WriteAllText(Path.Combine(dir, "V1Chaos_rage.txt"), "meter=abc\nnonsense\nstreak=2=3\nmeter=80.5\ndeaths=1.9\n"));
+        var w = new World(save: "meter=abc\nnonsense\nstreak=2=3\nmeter=80.5\ndeaths=1.9\n");
         Assert.Equal(80.5f, w.Get<float>("ragePts"));
         Assert.Equal(1, w.Get<int>("lifeDeaths"));
         Assert.Equal(0, w.Get<int>("trialStreak"));
@@ -121,7 +119,7 @@ public class RuleTests
     [Fact]
     public void TrialsFailOnTimeoutOrDamageAndNoDamageWinsByTheClock()
     {
-        var w = new World(before: dir => File.WriteAllText(Path.Combine(dir, "V1Chaos_rage.txt"), "meter=150\n"));
+        var w = new World(save: "meter=150\n");
         w.Set("difficulty", "Custom");
         w.Set("punish", 0);
         foreach (string f in new[] { "heavy_gravity", "bleed", "shared_pain" }) w.Set("fx_" + f, false);
@@ -183,8 +181,8 @@ public class RuleTests
         {
             object e = w.Call("PickEffect");
             Assert.Equal(0, Traverse.Create(e).Field("Tier").GetValue<int>());
-            Assert.DoesNotContain("JAM", NameOf(e));
-            Assert.NotEqual("BLEED", NameOf(e));
+            Assert.DoesNotContain("JAM", World.NameOf(e));
+            Assert.NotEqual("BLEED", World.NameOf(e));
             w.Put("last", e);
         }
         Assert.False(Allowed(w, "A BOSS APPEARS", 99f) || Allowed(w, "SWARM", 99f));

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using PluginConfig.API;
 using UnityEngine;
@@ -21,7 +22,7 @@ sealed class World
     public readonly string Config;
     readonly StringWriter log = new StringWriter();
 
-    public World(string scene = "Level 1-1", Action<string> before = null)
+    public World(string scene = "Level 1-1", string save = null)
     {
         foreach (ChaosPlugin old in Resources.FindObjectsOfTypeAll<ChaosPlugin>()) old.gameObject.hideFlags = HideFlags.None;
         new Harmony("com.yourname.v1boom").UnpatchAll("com.yourname.v1boom");
@@ -41,7 +42,7 @@ sealed class World
         Config = Path.Combine(Path.GetTempPath(), "v1chaos-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Config);
         BepInEx.Paths.ConfigPath = Config;
-        before?.Invoke(Config);
+        if (save != null) File.WriteAllText(SavePath, save);
         var pl = new GameObject("Player");
         Player = pl.AddComponent<NewMovement>();
         foreach (Type t in new[] { typeof(GunControl), typeof(FistControl), typeof(HookArm), typeof(Revolver), typeof(Shotgun) }) pl.AddComponent(t);
@@ -55,6 +56,7 @@ sealed class World
     }
 
     public string Log => log.ToString();
+    public string SavePath => Path.Combine(Config, "V1Chaos_rage.txt");
     public static string Hud => string.Join("|", GUI.texts);
 
     public static EnemyIdentifier Enemy(string name, Vector3 at)
@@ -103,21 +105,22 @@ sealed class World
     // Switches every effect off but the named ones, clears the room and presses K, which fires the first.
     public void Fire(params string[] names)
     {
-        object first = null;
         foreach (object e in (IEnumerable)Get("effects"))
         {
-            string n = Traverse.Create(e).Field("Name").GetValue<string>();
+            string n = NameOf(e);
             Set("fx_" + Slug(n), Array.IndexOf(names, n) >= 0);
-            if (n == names[0]) first = e;
         }
         Press("l");
-        ((IList)Get("forced")).Add(first);
+        ((IList)Get("forced")).Add(Effect(names[0]));
         Put("heat", 0f);
         Put("lastTier", 0);
         Put("last", null);
         Press("k");
         Step(1f);
     }
+
+    public object Effect(string name) => ((IEnumerable)Get("effects")).Cast<object>().First(e => NameOf(e) == name);
+    public static string NameOf(object effect) => Traverse.Create(effect).Field("Name").GetValue<string>();
 
     static string Slug(string s)
     {
