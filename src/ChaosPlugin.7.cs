@@ -44,7 +44,7 @@ namespace V1Boom
             fxBoss.Available = () => bossKeys.Count > 0;
             Add("BLACKOUT", 10f, () => blackout = true, () => blackout = false);
             Every(Add("BLEED", 15f, null, null, 1f, false, 2), 1f, () => SetHp(Mathf.Max(1, (int)ReadHp() - 3)));
-            Add("KAMIKAZE", 0f, () => explodeLeft = 5f, null, 1f, true, 3);
+            Add("KAMIKAZE", 5f, null, null, 1f, true, 3).OnExpire = ExplodeNow;
             Add("COIN FLIP", 0f, () => SetHp(Random.value < 0.5f ? 100 : 1));
             Add("SECOND WIND", 0f, () => SetHp(100), null, 1f, false, 0);
             Add("WEAPON JAM", 10f, () => JamGuns(true), () => JamGuns(false), 1f, false, 2);
@@ -225,7 +225,8 @@ namespace V1Boom
         {
             List<int> owned = OwnedSlots();
             lockedSlots = new HashSet<int>();
-            for (int n = Random.Range(2, 4); n > 0 && owned.Count > 0; n--)
+            // 2-3 of the owned weapons, never all of them.
+            for (int n = Random.Range(2, Mathf.Min(4, owned.Count)); n > 0 && owned.Count > 0; n--)
             {
                 int s = owned[Random.Range(0, owned.Count)];
                 owned.Remove(s);

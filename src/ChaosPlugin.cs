@@ -738,6 +738,7 @@ namespace V1Boom
                 {
                     StopAll();
                     pendingFx = null;
+                    scheduled.Clear();
                     Show("ALL CLEAR", 2f);
                 }
                 if (k.f9Key.wasPressedThisFrame)

@@ -191,6 +191,9 @@ namespace UnityEngine
             InputSystem.Keyboard.current.Release();
         }
 
+        /// <summary>Host side: the application quits; live behaviours get OnApplicationQuit.</summary>
+        public static void Quit() => Each(b => Call(b, "OnApplicationQuit"));
+
         static void Each(Action<MonoBehaviour> act)
         {
             foreach (var b in Object.FindObjectsOfType<MonoBehaviour>())

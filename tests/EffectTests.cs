@@ -83,6 +83,7 @@ public class EffectTests
         w.Fire("KAMIKAZE");
         w.Step(3f);
         Assert.Equal(100, w.Player.hp);
+        Assert.Contains("KAMIKAZE", World.Hud);
         w.Step(2f);
         Assert.Equal(65, w.Player.hp);
     }
@@ -129,11 +130,15 @@ public class EffectTests
         w.Step(13f);
         gun.SwitchWeapon(2);
         Assert.Equal(2, gun.currentSlot);
-        w.Fire("WEAPON LOCK");
-        var locked = (HashSet<int>)HarmonyLib.Traverse.Create(typeof(V1Boom.ChaosPlugin)).Field("lockedSlots").GetValue();
-        Assert.Contains(gun.currentSlot, locked);
-        int outside = new[] { 1, 2, 3 }.FirstOrDefault(s => !locked.Contains(s)), was = gun.currentSlot;
-        if (outside != 0) { gun.SwitchWeapon(outside); Assert.Equal(was, gun.currentSlot); }
+        for (int i = 0; i < 5; i++)
+        {
+            w.Fire("WEAPON LOCK");
+            var locked = (HashSet<int>)HarmonyLib.Traverse.Create(typeof(V1Boom.ChaosPlugin)).Field("lockedSlots").GetValue();
+            Assert.Contains(gun.currentSlot, locked);
+            int outside = new[] { 1, 2, 3 }.First(s => !locked.Contains(s)), was = gun.currentSlot;
+            gun.SwitchWeapon(outside);
+            Assert.Equal(was, gun.currentSlot);
+        }
         Assert.Contains("WEAPON LOCK", World.Hud);
     }
 

@@ -78,6 +78,14 @@ public class JobTests
         Assert.Contains("ALL CLEAR", World.Hud);
         Assert.Equal(0, w.Actives);
         Assert.Equal(-9.81f, Physics.gravity.y, 3);
+        w.Fire("OVERLOAD", "MOON GRAVITY", "MEGA JUMP");
+        w.Press("l");
+        w.Step(2f);
+        Assert.Equal(0, w.Actives);
+        w.Fire("KAMIKAZE");
+        w.Press("l");
+        w.Step(6f);
+        Assert.Equal(100, w.Player.hp);
     }
 
     [Fact]
@@ -136,6 +144,8 @@ public class JobTests
         foreach (var e in w.Enemies.Take(3)) e.InstaKill();
         w.Step(7f);
         Assert.Contains("RAGE +4.5 KILLS x3", w.Log);
+        Engine.Quit();
+        Assert.Contains("meter=124.5", File.ReadAllText(w.SavePath));
         w.Player.GetHurt(500, false);
         w.Step(0.5f);
         Assert.Contains("RAGE -124.5 DEATH -> 0", w.Log);

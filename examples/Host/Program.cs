@@ -33,10 +33,10 @@ static class Program
             NewMovement nm = NewMovement.Instance;
             switch (w[0].ToLowerInvariant())
             {
-                case "quit": return;
+                case "quit": Engine.Quit(); return;
                 case "wait": Step(float.Parse(w[1], CultureInfo.InvariantCulture)); continue;
                 case "hud": Console.WriteLine("HUD: " + string.Join(" | ", System.Linq.Enumerable.Distinct(GUI.texts.FindAll(s => s.Length > 0)))); continue;
-                case "set": Console.WriteLine(PluginConfigurator.SetByGuid(w[1], w[2]) ? "set " + w[1] : "no field " + w[1]); break;
+                case "set": Console.WriteLine(w.Length > 2 && PluginConfigurator.SetByGuid(w[1], w[2]) ? "set " + w[1] : "no field " + w[1]); break;
                 case "kill": foreach (var e in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>()) if (!e.dead) { e.InstaKill(); break; } break;
                 case "hit":
                     foreach (var e in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>())
@@ -46,10 +46,14 @@ static class Program
                 case "spawn": Enemy(w.Length > 1 ? w[1] : "Filth", new Vector3(0, 0, 12)); break;
                 case "hurt": nm.GetHurt(w.Length > 1 ? int.Parse(w[1]) : 20, false); Console.WriteLine("player hp " + nm.hp); break;
                 case "die": nm.GetHurt(nm.hp, false); break;
+                case "air": nm.gc.onGround = w[1] != "on"; break;
+                case "slide": nm.sliding = w[1] == "on"; break;
+                case "style": StatsManager.Instance.stylePoints += int.Parse(w[1]); break;
+                case "scene": SceneManager.LoadScene(line.Trim().Substring(6).Trim()); break;
                 case "rank": new GameObject("FinalRank").AddComponent<FinalRank>().totalRank = w[1]; break;
                 case "switch": GunControl.Instance.SwitchWeapon(int.Parse(w[1])); Console.WriteLine("slot " + GunControl.Instance.currentSlot); break;
                 case "state":
-                    Console.WriteLine("player hp=" + nm.hp + " dead=" + nm.dead + " at " + nm.transform.position + " jump=" + nm.jumpPower
+                    Console.WriteLine(nm == null ? "no player" : "player hp=" + nm.hp + " dead=" + nm.dead + " at " + nm.transform.position + " jump=" + nm.jumpPower
                         + " walk=" + nm.walkSpeed + " gravity=" + Physics.gravity + " timeScale=" + Time.timeScale + " slot=" + GunControl.Instance.currentSlot);
                     foreach (var e in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>())
                         Console.WriteLine("enemy " + e.name + " dead=" + e.dead + " at " + e.transform.position + " scale=" + e.transform.localScale.x
@@ -63,6 +67,7 @@ static class Program
             }
             Step(1f / 60f);
         }
+        Engine.Quit();
     }
 
     // Steps frames; a new active scene (WRONG WARP) gets its level built first.
@@ -70,14 +75,13 @@ static class Program
     {
         for (float t = 0; t < seconds - 1e-4f; t += 1f / 60f)
         {
-            if (level != SceneManager.GetActiveScene().name) BuildLevel();
+            if (level != SceneManager.GetActiveScene().name && (level = SceneManager.GetActiveScene().name).StartsWith("Level ")) BuildLevel();
             Engine.Step();
         }
     }
 
     static void BuildLevel()
     {
-        level = SceneManager.GetActiveScene().name;
         var player = new GameObject("Player");
         foreach (var t in new[] { typeof(NewMovement), typeof(GunControl), typeof(FistControl), typeof(HookArm), typeof(Revolver), typeof(Shotgun), typeof(Nailgun), typeof(Railcannon), typeof(RocketLauncher) })
             player.AddComponent(t);
