@@ -70,18 +70,20 @@ static class Program
         Engine.Quit();
     }
 
-    // Steps frames; a new active scene (WRONG WARP) gets its level built first.
+    // Steps frames; a new active scene (WRONG WARP, `scene`) gets its level built first.
     static void Step(float seconds)
     {
         for (float t = 0; t < seconds - 1e-4f; t += 1f / 60f)
         {
-            if (level != SceneManager.GetActiveScene().name && (level = SceneManager.GetActiveScene().name).StartsWith("Level ")) BuildLevel();
+            if (level != SceneManager.GetActiveScene().name) BuildLevel();
             Engine.Step();
         }
     }
 
     static void BuildLevel()
     {
+        level = SceneManager.GetActiveScene().name;
+        if (!level.StartsWith("Level ")) return;
         var player = new GameObject("Player");
         foreach (var t in new[] { typeof(NewMovement), typeof(GunControl), typeof(FistControl), typeof(HookArm), typeof(Revolver), typeof(Shotgun), typeof(Nailgun), typeof(Railcannon), typeof(RocketLauncher) })
             player.AddComponent(t);
