@@ -275,9 +275,10 @@ namespace V1Boom
                 Addressables.LoadAssetAsync<AudioClip>(key).Completed += delegate (AsyncOperationHandle<AudioClip> op)
                 {
                     // The callback may run after VibeStop. musicActive is then false and the
-                    // loaded clip is dropped.
+                    // loaded clip is released at once; else VibeStop releases it.
                     if (musicActive && op.Status == AsyncOperationStatus.Succeeded && op.Result != null)
-                        ApplyMusic(op.Result);
+                    { musicLoaded = op.Result; ApplyMusic(op.Result); }
+                    else Addressables.Release(op);
                 };
             }
             else { musicActive = false; startFailed = true; Warn("VIBE CHANGE: no other music found."); }
@@ -314,6 +315,7 @@ namespace V1Boom
             }
             // Emptied so a late ApplyMusic call finds no sources to change.
             musicSaved.Clear();
+            if (musicLoaded != null) { Addressables.Release(musicLoaded); musicLoaded = null; }
         }
 
         // ---------- the other new ones ----------

@@ -126,6 +126,7 @@ namespace V1Boom
         private float warpLeft;
         private bool musicScanned;
         private bool musicActive;
+        private AudioClip musicLoaded;
         private List<string> angelKeys;
         private GameObject backupV2;
         private bool backupActive;

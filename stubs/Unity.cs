@@ -604,6 +604,10 @@ namespace UnityEngine.AddressableAssets
                 ? new AsyncOperationHandle<T>(AsyncOperationStatus.Succeeded, t)
                 : new AsyncOperationHandle<T>(AsyncOperationStatus.Failed, default);
 
+        // The stand-in's catalog keeps every asset loaded, so a release frees nothing.
+        public static void Release<T>(AsyncOperationHandle<T> handle) { }
+        public static void Release<T>(T asset) { }
+
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type)
         {
             var found = new List<IResourceLocation>();
