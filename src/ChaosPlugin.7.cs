@@ -225,7 +225,7 @@ namespace V1Boom
         {
             List<int> owned = OwnedSlots();
             lockedSlots = new HashSet<int>();
-            // 2-3 of the owned weapons, never all of them.
+            // 2-3 of the owned weapons; with three or more owned, never all of them.
             for (int n = Random.Range(2, Mathf.Min(4, owned.Count)); n > 0 && owned.Count > 0; n--)
             {
                 int s = owned[Random.Range(0, owned.Count)];
