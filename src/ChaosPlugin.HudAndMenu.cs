@@ -63,7 +63,7 @@ namespace V1Boom
             // At level 4 the heading alpha pulses between 0.6 and 1.0.
             if(lv==4)head.a=0.8f+0.2f*Mathf.Sin(Time.unscaledTime*4f);
             DrawBox(new Rect(0,0,460,134),skinRage,head,op);
-            Label(new Rect(16,4,140,TrialWinBonus),"RAGE",stTitle,Cream,op);
+            Label(new Rect(16,4,140,40),"RAGE",stTitle,Cream,op);
             Label(new Rect(290,2,154,42),lv==4?"DIE":"LV "+lv,stLevel,head,op);
             // big bar
             Rect bar=new Rect(14,46,432,24);Fill(bar,Color.black,0.6f*op);
@@ -89,7 +89,7 @@ namespace V1Boom
                 // A 2-pixel dark divider is drawn on the left edge of every segment except the
                 // first.
                 if(k>0)Fill(new Rect(x0-1,bar.y,2,bar.height),Color.black,0.85f*op);
-                Label(new Rect(x0+2,bar.yMax+1,EyeQuietFirst,16),k==3?"DIE":(k+1).ToString(),stSmall,lc,op*0.9f);
+                Label(new Rect(x0+2,bar.yMax+1,60,16),k==3?"DIE":(k+1).ToString(),stSmall,lc,op*0.9f);
             }
             // cream marker
             float mx=bar.x+2+inner*Mathf.Clamp01(show/ScaleTop);
@@ -98,7 +98,7 @@ namespace V1Boom
             // status line
             string why=Cfg.RageLock?"LOCKED ON DIE: EVERYTHING IS UNLOCKED":NextUnlockText();
             Label(new Rect(16,90,320,18),why,stSmall,Cream,op*0.85f);
-            if(!Cfg.RageLock)Label(new Rect(330,90,114,18),Mathf.FloorToInt(show)+" / "+525,stSmallR,Cream,op*0.7f);
+            if(!Cfg.RageLock)Label(new Rect(330,90,114,18),Mathf.FloorToInt(show)+" / "+ScaleTop,stSmallR,Cream,op*0.7f);
             // recent notes (newest first, shown for 9 seconds)
             float nx=16;int drawn=0;
             // The loop walks the list backwards and stops after three drawn notes. Notes older
@@ -138,17 +138,17 @@ namespace V1Boom
             // Load is used budget plus heat, capped at BudgetCap, so the readout never goes above
             // its own limit.
             float cap=BudgetCap();float load=Mathf.Min(cap,UsedBudget()+heat);
-            Label(new Rect(16,3,150,TrialFailHit),"CHAOS",stTitle,Cream,op);
-            Label(new Rect(214,3,160,TrialFailHit),"LOAD "+Mathf.CeilToInt(load)+"/"+(int)cap,stRight,Cream,op*0.8f);
+            Label(new Rect(16,3,150,30),"CHAOS",stTitle,Cream,op);
+            Label(new Rect(214,3,160,30),"LOAD "+Mathf.CeilToInt(load)+"/"+(int)cap,stRight,Cream,op*0.8f);
             Fill(new Rect(14,34,362,2),EdgeRed,op);
             float y=38;
             if(pendingFx!=null)
             {
                 // The incoming line switches between full and 0.35 opacity as the sine changes
                 // sign.
-                float blink=Mathf.Sin(Time.unscaledTime*StyleWindowSecs)>0?1:0.35f;
+                float blink=Mathf.Sin(Time.unscaledTime*12)>0?1:0.35f;
                 Color tc=TierColor(pendingFx.Tier);
-                Fill(new Rect(StyleWindowSecs,y+4,4,24),tc,op);
+                Fill(new Rect(12,y+4,4,24),tc,op);
                 Label(new Rect(24,y,350,26),"INCOMING: "+pendingFx.Name,stBody,tc,op*blink);
                 y+=34;
             }
@@ -156,7 +156,7 @@ namespace V1Boom
             for(int i=0;i<cnt;i++)
             {
                 Active a=actives[i];Color c=TierColor(a.E.Tier);
-                Fill(new Rect(StyleWindowSecs,y+4,4,24),c,op);
+                Fill(new Rect(12,y+4,4,24),c,op);
                 string nm=a.E.Name+(string.IsNullOrEmpty(a.E.Detail)?"":"  "+a.E.Detail);
                 Label(new Rect(24,y,290,26),nm,stBody,Cream,op);
                 Label(new Rect(314,y,62,26),Mathf.CeilToInt(a.Left)+"S",stRight,Cream,op);
@@ -183,16 +183,16 @@ namespace V1Boom
             if(trial==null&&!paused)return;
             HudElem el=hudTrial;float op=el.Opacity;Begin(el,410,104);
             DrawBox(new Rect(0,0,410,104),skinTrial,Cyan,op);
-            Label(new Rect(16,3,EyeKillRadius,TrialFailHit),"TRIAL",stTitle,Cyan,op);
+            Label(new Rect(16,3,120,30),"TRIAL",stTitle,Cyan,op);
             // End is called before the early return, so this path still pairs its Begin with an
             // End like every other panel.
             if(trial==null)
             {
-                Label(new Rect(16,38,378,TrialFailHit),"NO ACTIVE TRIAL (PREVIEW)",stBody,Cream,op*0.6f);
+                Label(new Rect(16,38,378,30),"NO ACTIVE TRIAL (PREVIEW)",stBody,Cream,op*0.6f);
                 End();return;
             }
             // Time left is clamped to 0, so a negative remaining time never shows.
-            Label(new Rect(260,3,134,TrialFailHit),Mathf.CeilToInt(Mathf.Max(0,trial.TimeLeft))+"S",stRight,Cream,op);
+            Label(new Rect(260,3,134,30),Mathf.CeilToInt(Mathf.Max(0,trial.TimeLeft))+"S",stRight,Cream,op);
             Label(new Rect(16,34,378,26),trial.Text,stBody,Cream,op);
             // A goal of zero or less gives an empty bar instead of a division by zero.
             float f=trial.Goal>0?Mathf.Clamp01(trial.Progress/trial.Goal):0;
@@ -310,8 +310,8 @@ namespace V1Boom
                 "Many enemies are mutated. OVERLOAD fires 5 effects at once.",
                 "RAGE is locked on DIE: every effect is unlocked from the start."},
                 S=new Tuning{StartGap=6,MinGap=2.5f,Escalation=0.88f,DurationMult=1.6f,
-                    RadiantPct=TrialFailHit,VolatilePct=TrialFailHit,SandedPct=LowHpHit,
-                    BossLoadPct=EyeQuietFirst,SwarmLoadPct=90,BossMult=2,SwarmMult=2,TeleMult=3,
+                    RadiantPct=30,VolatilePct=30,SandedPct=25,
+                    BossLoadPct=60,SwarmLoadPct=90,BossMult=2,SwarmMult=2,TeleMult=3,
                     Overload=5,TierMult=new[]{0.4f,1,2,3},Budget=10,
                     RageSpeed=1.0f,RageStartLevel=4,RageMax=4,RageLock=true,TrialDiff=2.2f,Punish=3}};
 
@@ -392,7 +392,7 @@ namespace V1Boom
             var t1=new ConfigPanel(cp,"Timing","cp_timing");
             // The arguments are the label, the config key, the default, the minimum, the maximum
             // and a setter that writes into the custom Tuning.
-            MakeFloat(t1,"Seconds between effects","start_interval",20,3,EyeKillRadius,v=>custom.StartGap=v);
+            MakeFloat(t1,"Seconds between effects","start_interval",20,3,120,v=>custom.StartGap=v);
             MakeInt(t1,"Chaos limit",    "budget",5,2,20,   v=>custom.Budget=v);
             MakeInt(t1,"OVERLOAD size",  "ov_count",3,2,8,  v=>custom.Overload=v);
             var t5=new ConfigPanel(cp,"RAGE","cp_rage");
@@ -421,7 +421,7 @@ namespace V1Boom
             MakeFloat(t3,"Teleport effect","m_tele",1,0,5,v=>custom.TeleMult=v);
             var t6=new ConfigPanel(cp,"Level start","cp_start");
             MakeFloat(t6,"Boss chance (%)","boss_load_pct",10,0,100,v=>custom.BossLoadPct=v);
-            MakeFloat(t6,"Swarm chance (%)","swarm_load_pct",LowHpHit,0,100,v=>custom.SwarmLoadPct=v);
+            MakeFloat(t6,"Swarm chance (%)","swarm_load_pct",25,0,100,v=>custom.SwarmLoadPct=v);
             var ep=new ConfigPanel(cp,"Effects","effects_panel");
             // Each effect gets an on/off toggle with key "fx_" plus its slug, stored in
             // effectEnabled under the effect name. nm is a new local on each pass, so each handler

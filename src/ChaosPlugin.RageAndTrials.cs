@@ -235,7 +235,7 @@ namespace V1Boom
             if (Cfg.RageLock) return;
             // The first kill opens a 6 second window; later kills add to the count but do not
             // extend the time, and EndKillWindow pays out when it closes.
-            if (killWindowLeft <= 0f) { killWindowLeft = 6f; killWindowKills = 1; }
+            if (killWindowLeft <= 0f) { killWindowLeft = KillWindowSecs; killWindowKills = 1; }
             else killWindowKills++;
         }
 
@@ -243,7 +243,7 @@ namespace V1Boom
         {
             // Goes through AddRage, so under RageLock the meter is untouched while the death is
             // still counted and saved.
-            AddRage(-125f, "DEATH");
+            AddRage(-DeathHit, "DEATH");
             lifeDeaths++;
             trialStreak = 0;
             diedFlag = true;
@@ -284,7 +284,7 @@ namespace V1Boom
 
             saveTimer += dt;
             // The meter is written to disk periodically as well as on deaths, ranks and resets.
-            if (saveTimer >= TrialFailHit) { saveTimer = 0f; SaveRage(); }
+            if (saveTimer >= 30f) { saveTimer = 0f; SaveRage(); }
         }
 
         // every STYLE window: how much STYLE the player built (the game's own S/SS/SSS rank score)
@@ -300,8 +300,8 @@ namespace V1Boom
             styleBase = now;  // spending style never counts against it
 
             // Gains under 100 give nothing; larger gains step through three increasing bands.
-            float d = gained < 100f ? 0f : gained < 1000f ? LowHpHit
-                    : gained < 2000f ? TrialWinBonus : EyeCheckEvery;
+            float d = gained < 100f ? 0f : gained < 1000f ? 25f
+                    : gained < 2000f ? 40f : 45f;
             if (d > 0f) AddRage(d, "STYLE");
         }
 
@@ -324,9 +324,9 @@ namespace V1Boom
             if (hp <= LowHp && lowHpArmed)
             {
                 lowHpArmed = false;
-                AddRage(-25f, "LOW HEALTH");
+                AddRage(-LowHpHit, "LOW HEALTH");
             }
-            else if (hp >= TrialWinBonus)
+            else if (hp >= 40f)
             {
                 lowHpArmed = true;
             }
@@ -362,7 +362,7 @@ namespace V1Boom
             // the polling too.
             rankAwarded = true;
             // some builds show a word like "ENEMY ASSAULT (D)", so only a clean letter counts
-            float delta = letter == "P" ? 50f : letter == "S" ? TrialFailHit : letter == "A" ? LowHp
+            float delta = letter == "P" ? 50f : letter == "S" ? 30f : letter == "A" ? 15f
                         : letter == "B" ? 0f : letter == "C" ? 0f : letter == "D" ? -25f : 0f;
             // The delta chain above maps P, S, A, B, C and D to their rewards, with zero for
             // anything else.
@@ -437,7 +437,7 @@ namespace V1Boom
                 // recent keeps only the six newest notes, dropping the oldest first.
                 if (recent.Count > 6) recent.RemoveAt(0);
                 Logger.LogInfo("RAGE " + (actual >= 0f ? "+" : "") + actual.ToString("0.#")
-                    + " " + label + " -> " + ragePts.ToString("0") + " / " + 525);
+                    + " " + label + " -> " + ragePts.ToString("0") + " / " + ScaleTop);
             }
             CheckLevelChange();
         }
@@ -659,21 +659,20 @@ namespace V1Boom
                     // Example at diff 1: 3 + 2.2 = 5.2 rounds to 5, then the goal is capped by the
                     // living enemies, so with 4 alive the goal is 4.
                     t.Goal = Mathf.Clamp(Mathf.RoundToInt(3f + 2.2f * diff), 2, Mathf.Min(15, aliveCount));
-                    // Tougher trials get less time, clamped between the style window length and
-                    // the upper bound.
-                    t.TimeTotal = Mathf.Clamp(TrialFailHit - 4f * diff, StyleWindowSecs, TrialWinBonus);
+                    // Tougher trials get less time, clamped between 12 and 40 seconds.
+                    t.TimeTotal = Mathf.Clamp(30f - 4f * diff, 12f, 40f);
                     t.Text = "KILL " + (int)t.Goal + " ENEMIES";
                     break;
                 case TrialKind.NoDamage:
                     // The goal doubles as the duration: surviving the whole clock is the win.
-                    t.Goal = Mathf.Round(Mathf.Clamp(StyleWindowSecs + 6f * diff, 10f, EyeCheckEvery));
+                    t.Goal = Mathf.Round(Mathf.Clamp(12f + 6f * diff, 10f, 45f));
                     t.TimeTotal = t.Goal;
                     t.Text = "TAKE NO DAMAGE";
                     break;
                 case TrialKind.Airtime:
-                    // Airtime is capped at one style window of seconds.
-                    t.Goal = Mathf.Round(Mathf.Clamp(3f + 1.5f * diff, 3f, StyleWindowSecs));
-                    t.TimeTotal = LowHpHit;
+                    // Airtime is capped at 12 seconds.
+                    t.Goal = Mathf.Round(Mathf.Clamp(3f + 1.5f * diff, 3f, 12f));
+                    t.TimeTotal = 25f;
                     t.Text = "STAY AIRBORNE " + (int)t.Goal + "S";
                     break;
                 case TrialKind.ClearRoom:
@@ -682,32 +681,32 @@ namespace V1Boom
                     int cn = Mathf.Clamp(aliveCount, 3, 14);
                     t.Goal = cn;
                     // Example with 10 enemies at diff 1: 10 + 32 - 2 = 40 seconds before clamping.
-                    t.TimeTotal = Mathf.Clamp(10f + 3.2f * cn - 2f * diff, LowHp, EyeQuietFirst);
+                    t.TimeTotal = Mathf.Clamp(10f + 3.2f * cn - 2f * diff, 15f, 60f);
                     t.Text = "CLEAR THE ROOM: " + cn + " ENEMIES";
                     break;
                 case TrialKind.AirKills:
                     // Air and slide kill goals stay within 2 and the smaller of 8 or the enemies
                     // alive.
                     t.Goal = Mathf.Clamp(Mathf.RoundToInt(2f + 1.2f * diff), 2, Mathf.Min(8, aliveCount));
-                    t.TimeTotal = Mathf.Clamp(TrialFailHit - 3f * diff, LowHp, TrialWinBonus);
+                    t.TimeTotal = Mathf.Clamp(30f - 3f * diff, 15f, 40f);
                     t.Text = "KILL " + (int)t.Goal + " WHILE AIRBORNE";
                     break;
                 case TrialKind.SlideKills:
                     t.Goal = Mathf.Clamp(Mathf.RoundToInt(2f + 1.2f * diff), 2, Mathf.Min(8, aliveCount));
-                    t.TimeTotal = Mathf.Clamp(32f - 3f * diff, LowHp, TrialWinBonus);   // a slide-kill needs a charge: more time
+                    t.TimeTotal = Mathf.Clamp(32f - 3f * diff, 15f, 40f);   // a slide-kill needs a charge: more time
                     t.Text = "KILL " + (int)t.Goal + " WHILE SLIDING";
                     break;
                 case TrialKind.WeaponKills:
                     t.Slot = owned[UnityEngine.Random.Range(0, owned.Count)];
                     t.Goal = Mathf.Clamp(Mathf.RoundToInt(3f + 1.5f * diff), 2, Mathf.Min(10, aliveCount));
-                    t.TimeTotal = Mathf.Clamp(34f - 3f * diff, LowHp, 42f);  // switching weapons takes time
+                    t.TimeTotal = Mathf.Clamp(34f - 3f * diff, 15f, 42f);  // switching weapons takes time
                     t.Text = "KILL " + (int)t.Goal + " WITH THE " + SlotName(t.Slot);
                     break;
                 default:
                     // The style goal rounds to a multiple of 50; at diff 1, 750 / 50 = 15 gives
                     // 750, and at diff 2 the goal is 1100.
                     t.Goal = Mathf.Round((400f + 350f * diff) / 50f) * 50f;
-                    t.TimeTotal = Mathf.Clamp(24f - 2f * diff, 14f, TrialFailHit);
+                    t.TimeTotal = Mathf.Clamp(24f - 2f * diff, 14f, 30f);
                     t.StartStyle = s0;
                     t.Text = "EARN " + (int)t.Goal + " STYLE";
                     break;
@@ -892,7 +891,7 @@ namespace V1Boom
         void TrialFail()
         {
             trialStreak = 0;
-            AddRage(-30f, "TRIAL");
+            AddRage(-TrialFailHit, "TRIAL");
             PlayTone("fail");
             // punishUntil keeps CanStartTrial from starting a new trial for 10 seconds.
             punishUntil = Time.unscaledTime + 10f;

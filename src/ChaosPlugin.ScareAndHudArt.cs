@@ -23,7 +23,7 @@ namespace V1Boom
     public partial class ChaosPlugin : BaseUnityPlugin
     {
         // ===== straight downsample via the game's own pixelization setting =====
-        // Set to 4 while active, back to the original value on stop.
+        // Set to PixelLow while active, back to the original value on stop.
         void PixelStart()
         {
             var prefs = PrefsObj();
@@ -42,8 +42,8 @@ namespace V1Boom
             // The old value is kept before it is overwritten so PixelStop can put it back. A
             // player on 0 goes 0 -> 4 while the event runs, then back to 0.
             pixelOrig = (int)v;
-            CallWith(prefs, "SetInt", "pixelization", 4);
-            Logger.LogInfo("DOWNSCALE: pixelization " + pixelOrig + " -> " + 4);
+            CallWith(prefs, "SetInt", "pixelization", PixelLow);
+            Logger.LogInfo("DOWNSCALE: pixelization " + pixelOrig + " -> " + PixelLow);
         }
 
         void PixelStop()
@@ -347,7 +347,7 @@ namespace V1Boom
             // the eye kills every enemy within 120 units
             Vector3 eye = NewMovement.Instance.transform.position;
             // Squared distances are compared to avoid a square root, so 120 units becomes 14400.
-            float r = 120f * 120f;
+            float r = EyeKillRadius * EyeKillRadius;
             int killed = 0;
             foreach (var ei in UnityEngine.Object.FindObjectsOfType<EnemyIdentifier>())
             {
@@ -366,7 +366,7 @@ namespace V1Boom
         {
             // The clip is generated on the first scare and cached in scream for every later one.
             if (scream == null) scream = MakeScreamClip();
-            PlayClip2D(scream, 1f);
+            PlayClip2D(scream, EyeVolume);
         }
 
         // New static and new strip offsets for the tape look.

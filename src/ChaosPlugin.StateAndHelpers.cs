@@ -182,7 +182,7 @@ namespace V1Boom
         readonly List<ColorSaved> colorSaved = new List<ColorSaved>();
         int pixelOrig = int.MinValue;
         Rect scareUV = new Rect(0f, 0f, 1f, 1f);
-        readonly float[] stripOff = new float[28];
+        readonly float[] stripOff = new float[Strips];
 
         // ---------------- hud ----------------
         readonly HudElem hudTime = new HudElem(HudCorner.TopCenter, 0f, 14f);

@@ -371,9 +371,8 @@ namespace V1Boom
             // diedFlag is cleared so the shorter grace applies only once.
             graceLeft = diedFlag ? 8f : 10f;
             diedFlag = false;
-            // Uses the two constants only as bounds: the first trial attempt comes between 25 and
-            // 60 seconds into the level.
-            trialTimer = Random.Range(LowHpHit, EyeQuietFirst); // staggered first trial attempt
+            // The first trial attempt comes between 25 and 60 seconds into the level.
+            trialTimer = Random.Range(25f, 60f); // staggered first trial attempt
             if (scream == null) scream = MakeScreamClip();
             if (eyeTex == null) eyeTex = MakeEyeTexture();
             scheduled.Clear();
