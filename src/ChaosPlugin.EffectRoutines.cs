@@ -20,7 +20,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using V1Boom;
 
 namespace V1Boom
 {
@@ -318,7 +317,7 @@ namespace V1Boom
             if (musicLoaded != null) { Addressables.Release(musicLoaded); musicLoaded = null; }
         }
 
-        // ---------- the other new ones ----------
+        // ---------- sudden death: one enemy survives, much stronger ----------
         private void DoSuddenDeath()
         {
             List<EnemyIdentifier> all = LiveEnemies();
@@ -415,34 +414,34 @@ namespace V1Boom
         {
             // Find the one-argument constructor once, preferring the EnemyIdentifier overload
             // (kind 1), then Transform (kind 2), then GameObject (kind 3).
-            if (!warCtorLooked)
+            if (!targetCtorLooked)
             {
                 // Marked before searching, so a failed lookup is not repeated and later calls just
                 // return null.
-                warCtorLooked = true;
+                targetCtorLooked = true;
                 Type t = GameType("EnemyTarget");
                 if (t != null)
                     foreach (ConstructorInfo c in t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                     {
                         ParameterInfo[] ps = c.GetParameters();
                         if (ps.Length != 1) continue;
-                        if (ps[0].ParameterType == typeof(EnemyIdentifier)) { warCtor = c; warCtorKind = 1; break; }
+                        if (ps[0].ParameterType == typeof(EnemyIdentifier)) { targetCtor = c; targetCtorKind = 1; break; }
                         // Once a constructor is chosen, later Transform or GameObject overloads
                         // are ignored. An EnemyIdentifier overload still replaces them because it
                         // is checked first.
-                        if (warCtor != null) continue;
-                        if (ps[0].ParameterType == typeof(Transform)) { warCtor = c; warCtorKind = 2; }
-                        else if (ps[0].ParameterType == typeof(GameObject)) { warCtor = c; warCtorKind = 3; }
+                        if (targetCtor != null) continue;
+                        if (ps[0].ParameterType == typeof(Transform)) { targetCtor = c; targetCtorKind = 2; }
+                        else if (ps[0].ParameterType == typeof(GameObject)) { targetCtor = c; targetCtorKind = 3; }
                     }
-                Logger.LogInfo("BACKUP: EnemyTarget constructor = " + (warCtor != null ? warCtor.ToString() : "NOT FOUND"));
+                Logger.LogInfo("BACKUP: EnemyTarget constructor = " + (targetCtor != null ? targetCtor.ToString() : "NOT FOUND"));
             }
-            if (warCtor == null) return null;
+            if (targetCtor == null) return null;
             // The argument matches the chosen overload: the identifier itself, its transform or
             // its game object.
-            object arg = warCtorKind == 1 ? (object)other : warCtorKind == 2 ? (object)other.transform : other.gameObject;
+            object arg = targetCtorKind == 1 ? (object)other : targetCtorKind == 2 ? (object)other.transform : other.gameObject;
             // A constructor that throws yields null, and BackupPulse then leaves the target
             // unchanged.
-            try { return warCtor.Invoke(new object[] { arg }); }
+            try { return targetCtor.Invoke(new object[] { arg }); }
             catch { return null; }
         }
 

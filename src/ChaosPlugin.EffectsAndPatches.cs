@@ -248,7 +248,7 @@ namespace V1Boom
         }
 
         // ---------- patches ----------
-        private Harmony Patcher => dmgHarmony ?? (dmgHarmony = new Harmony("com.yourname.v1boom"));
+        private Harmony Patcher => harmony ?? (harmony = new Harmony("com.yourname.v1boom"));
 
         private void PatchWeaponSwitch()
         {

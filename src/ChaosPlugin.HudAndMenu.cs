@@ -254,10 +254,10 @@ namespace V1Boom
         // level-start bosses and swarms, RAGE speed and trial difficulty.
         // Custom has full adjustable controls and an effect on/off list.
         // =====================================================================
-        Tuning Cfg=>mode==ChaosMode.Custom?custom:presets[mode].S;
+        Tuning Cfg=>mode==ChaosMode.Custom?custom:presets[mode].Tuning;
         /// <summary>
         /// Each preset pairs menu text with a Tuning. Fields a preset does not set keep the Tuning
-        /// defaults, and Normal sets only RageStartLevel. Custom's S is the same custom object that
+        /// defaults, and Normal sets only RageStartLevel. Custom's Tuning is the same custom object that
         /// Cfg returns in Custom mode, so menu edits to custom show through both.
         /// </summary>
         void BuildPresets()
@@ -269,7 +269,7 @@ namespace V1Boom
                 "One effect every 35 seconds, and they are short.",
                 "No bosses, swarms, jams or bleeding.",
                 "RAGE climbs slowly and stops at level 2, which unlocks trials."},
-                S=new Tuning{StartGap=35,MinGap=20,Escalation=0.97f,DurationMult=0.7f,
+                Tuning=new Tuning{StartGap=35,MinGap=20,Escalation=0.97f,DurationMult=0.7f,
                     RadiantPct=2,VolatilePct=3,SandedPct=1,BossLoadPct=0,SwarmLoadPct=0,
                     BossMult=0,SwarmMult=0,TeleMult=0,Overload=2,
                     TierMult=new[]{1f,0f,0f,0f},Budget=3,
@@ -283,7 +283,7 @@ namespace V1Boom
                 "level 2 adds spicy effects and trials, level 3 adds nasty effects,",
                 "swarms and rare bosses. Normal stops at level 3.",
                 "Some enemies turn radiant, sanded or explosive (about 6%)."},
-                S=new Tuning{RageStartLevel=1}};
+                Tuning=new Tuning{RageStartLevel=1}};
 
             // Each mutation and level-start chance is its base times 1.4 times 1.75 (2.45x),
             // capped at 100. For example, radiant 6 becomes 14.7, boss 10 becomes 24.5, and swarm
@@ -294,7 +294,7 @@ namespace V1Boom
                 "Mutated enemies and level-start bosses are 2.45x as common.",
                 "OVERLOAD fires 4 effects at once.",
                 "RAGE climbs 30% faster and can reach DIE (hellish effects)."},
-                S=new Tuning{StartGap=13,MinGap=2.4489796f,Escalation=0.93f,DurationMult=1.5f,
+                Tuning=new Tuning{StartGap=13,MinGap=2.4489796f,Escalation=0.93f,DurationMult=1.5f,
                     RadiantPct=Mathf.Min(100,6*1.4f*1.75f),VolatilePct=Mathf.Min(100,6*1.4f*1.75f),SandedPct=Mathf.Min(100,4*1.4f*1.75f),
                     BossLoadPct=Mathf.Min(100,10*1.4f*1.75f),SwarmLoadPct=Mathf.Min(100,25*1.4f*1.75f),
                     Overload=4,Budget=7,RageSpeed=1.3f,RageStartLevel=1,
@@ -309,7 +309,7 @@ namespace V1Boom
                 "Most levels bring a boss, and almost all bring a swarm.",
                 "Many enemies are mutated. OVERLOAD fires 5 effects at once.",
                 "RAGE is locked on DIE: every effect is unlocked from the start."},
-                S=new Tuning{StartGap=6,MinGap=2.5f,Escalation=0.88f,DurationMult=1.6f,
+                Tuning=new Tuning{StartGap=6,MinGap=2.5f,Escalation=0.88f,DurationMult=1.6f,
                     RadiantPct=30,VolatilePct=30,SandedPct=25,
                     BossLoadPct=60,SwarmLoadPct=90,BossMult=2,SwarmMult=2,TeleMult=3,
                     Overload=5,TierMult=new[]{0.4f,1,2,3},Budget=10,
@@ -318,8 +318,8 @@ namespace V1Boom
             presets[ChaosMode.Custom]=new PresetInfo{Title="CUSTOM",Color=new Color(0.3f,0.9f,1),Lines=new[]{
                 "Your rules. More options appear below this box.",
                 "Set the timing, the odds, the mutations and the list of effects."},
-              S=custom};
-            // This is set after the presets are built and also reaches presets[Custom].S, because
+              Tuning=custom};
+            // This is set after the presets are built and also reaches presets[Custom].Tuning, because
             // both hold the same object.
             custom.RageStartLevel=1;
         }
@@ -339,8 +339,8 @@ namespace V1Boom
         /// </summary>
         void BuildMenu()
         {
-            var a=PluginConfigurator.Create("CHAOS TIME","com.yourname.v1boom.config");
-            ConfigPanel p=a.rootPanel;
+            var config=PluginConfigurator.Create("CHAOS TIME","com.yourname.v1boom.config");
+            ConfigPanel p=config.rootPanel;
             var customUi=new List<PluginConfig.API.ConfigField>();   // hidden unless difficulty = Custom
 
             MakeHeader(p,"DIFFICULTY",26);
@@ -360,20 +360,20 @@ namespace V1Boom
             for(int i=0;i<lines.Length;i++)lines[i]=MakeHeader(p,"-",18);
 
             MakeHeader(p,"GENERAL",26);
-            var cm=new PluginConfig.API.Fields.BoolField(p,"Mod on","chaos_enabled",true);
-            chaosEnabled=cm.value;cm.onValueChange+=e=>chaosEnabled=e.value;
-            var am=new PluginConfig.API.Fields.BoolField(p,"Automatic effects (J)","auto_rolls",true);
-            autoMode=am.value;am.onValueChange+=e=>autoMode=e.value;
-            pushAuto=v=>am.value=v;   // keep the toggle in sync when changed in the game
-            var tm=new PluginConfig.API.Fields.BoolField(p,"Timer bar","show_bar",true);
-            showBar=tm.value;tm.onValueChange+=e=>showBar=e.value;
-            var xm=new PluginConfig.API.Fields.BoolField(p,"Trials","trials_on",true);
-            trialsOn=xm.value;xm.onValueChange+=e=>trialsOn=e.value;
+            var modField=new PluginConfig.API.Fields.BoolField(p,"Mod on","chaos_enabled",true);
+            chaosEnabled=modField.value;modField.onValueChange+=e=>chaosEnabled=e.value;
+            var autoField=new PluginConfig.API.Fields.BoolField(p,"Automatic effects (J)","auto_rolls",true);
+            autoMode=autoField.value;autoField.onValueChange+=e=>autoMode=e.value;
+            pushAuto=v=>autoField.value=v;   // keep the toggle in sync when changed in the game
+            var barField=new PluginConfig.API.Fields.BoolField(p,"Timer bar","show_bar",true);
+            showBar=barField.value;barField.onValueChange+=e=>showBar=e.value;
+            var trialsField=new PluginConfig.API.Fields.BoolField(p,"Trials","trials_on",true);
+            trialsOn=trialsField.value;trialsField.onValueChange+=e=>trialsOn=e.value;
             // The reset box works as a one-shot: only a change to true raises resetRageRequested.
             // pushResetOff sets the box back to false, which raises nothing.
-            var rb=new PluginConfig.API.Fields.BoolField(p,"Reset RAGE (tick once)","rage_reset",false);
-            rb.onValueChange+=e=>{if(e.value)resetRageRequested=true;};
-            pushResetOff=()=>rb.value=false;
+            var resetField=new PluginConfig.API.Fields.BoolField(p,"Reset RAGE (tick once)","rage_reset",false);
+            resetField.onValueChange+=e=>{if(e.value)resetRageRequested=true;};
+            pushResetOff=()=>resetField.value=false;
             MakeNote(p,"In game: K = trigger an effect now, L = cancel all effects.");
 
             MakeHeader(p,"SCREEN",26);
@@ -389,39 +389,39 @@ namespace V1Boom
             // it.
             customUi.Add(MakeHeader(p,"CUSTOM",26));
             var cp=new ConfigPanel(p,"Custom rules","custom_panel");customUi.Add(cp);
-            var t1=new ConfigPanel(cp,"Timing","cp_timing");
+            var timingPanel=new ConfigPanel(cp,"Timing","cp_timing");
             // The arguments are the label, the config key, the default, the minimum, the maximum
             // and a setter that writes into the custom Tuning.
-            MakeFloat(t1,"Seconds between effects","start_interval",20,3,120,v=>custom.StartGap=v);
-            MakeInt(t1,"Chaos limit",    "budget",5,2,20,   v=>custom.Budget=v);
-            MakeInt(t1,"OVERLOAD size",  "ov_count",3,2,8,  v=>custom.Overload=v);
-            var t5=new ConfigPanel(cp,"RAGE","cp_rage");
-            MakeFloat(t5,"RAGE gain speed (1 = normal)","rage_speed",1,0,3,v=>custom.RageSpeed=v);
+            MakeFloat(timingPanel,"Seconds between effects","start_interval",20,3,120,v=>custom.StartGap=v);
+            MakeInt(timingPanel,"Chaos limit",    "budget",5,2,20,   v=>custom.Budget=v);
+            MakeInt(timingPanel,"OVERLOAD size",  "ov_count",3,2,8,  v=>custom.Overload=v);
+            var ragePanel=new ConfigPanel(cp,"RAGE","cp_rage");
+            MakeFloat(ragePanel,"RAGE gain speed (1 = normal)","rage_speed",1,0,3,v=>custom.RageSpeed=v);
             // Changes to the rage cap and to the lock also call SyncRageToMode, so the live rage
             // state follows the new limits.
-            MakeInt(t5,"Highest RAGE level (1 to 3, 4 = DIE)","rage_max",3,1,4,v=>{custom.RageMax=v;SyncRageToMode();});
-            var rk=new PluginConfig.API.Fields.BoolField(t5,"Lock RAGE on its highest level (like CHAOS)","rage_lock",false);
-            custom.RageLock=rk.value;rk.onValueChange+=e=>{custom.RageLock=e.value;SyncRageToMode();};
-            var t4=new ConfigPanel(cp,"Trials","cp_trials");
-            MakeFloat(t4,"Trial difficulty (0 = no trials)","trial_diff",1,0,3,v=>custom.TrialDiff=v);
-            MakeInt(t4,"Punishment strength (0 = mild, 3 = hellish)","punish",1,0,3,v=>custom.Punish=v);
-            var t2=new ConfigPanel(cp,"Enemy mutations","cp_mutations");
-            MakeFloat(t2,"Radiant enemy chance (%)","radiant_pct",6,0,100,v=>custom.RadiantPct=v);
-            MakeFloat(t2,"Exploding enemy chance (%)","volatile_pct",6,0,100,v=>custom.VolatilePct=v);
-            MakeFloat(t2,"Sanded enemy chance (%)","sanded_pct",4,0,100,v=>custom.SandedPct=v);
-            var t3=new ConfigPanel(cp,"Effect odds","cp_odds");
+            MakeInt(ragePanel,"Highest RAGE level (1 to 3, 4 = DIE)","rage_max",3,1,4,v=>{custom.RageMax=v;SyncRageToMode();});
+            var lockField=new PluginConfig.API.Fields.BoolField(ragePanel,"Lock RAGE on its highest level (like CHAOS)","rage_lock",false);
+            custom.RageLock=lockField.value;lockField.onValueChange+=e=>{custom.RageLock=e.value;SyncRageToMode();};
+            var trialsPanel=new ConfigPanel(cp,"Trials","cp_trials");
+            MakeFloat(trialsPanel,"Trial difficulty (0 = no trials)","trial_diff",1,0,3,v=>custom.TrialDiff=v);
+            MakeInt(trialsPanel,"Punishment strength (0 = mild, 3 = hellish)","punish",1,0,3,v=>custom.Punish=v);
+            var mutationsPanel=new ConfigPanel(cp,"Enemy mutations","cp_mutations");
+            MakeFloat(mutationsPanel,"Radiant enemy chance (%)","radiant_pct",6,0,100,v=>custom.RadiantPct=v);
+            MakeFloat(mutationsPanel,"Exploding enemy chance (%)","volatile_pct",6,0,100,v=>custom.VolatilePct=v);
+            MakeFloat(mutationsPanel,"Sanded enemy chance (%)","sanded_pct",4,0,100,v=>custom.SandedPct=v);
+            var oddsPanel=new ConfigPanel(cp,"Effect odds","cp_odds");
             // These setters write into custom's TierMult array in tier order, from gentle at index
             // 0 to DIE at index 3.
-            MakeFloat(t3,"Tier 1 (gentle)","t_gentle",1,0,5,v=>{custom.TierMult[0]=v;});
-            MakeFloat(t3,"Tier 2 (spicy)","t_spicy",1,0,5,v=>{custom.TierMult[1]=v;});
-            MakeFloat(t3,"Tier 3 (nasty)","t_nasty",1,0,5,v=>{custom.TierMult[2]=v;});
-            MakeFloat(t3,"DIE (hellish)","t_hell",1,0,5,v=>{custom.TierMult[3]=v;});
-            MakeFloat(t3,"Boss effect","m_boss",1,0,5,v=>custom.BossMult=v);
-            MakeFloat(t3,"Swarm effect","m_swarm",1,0,5,v=>custom.SwarmMult=v);
-            MakeFloat(t3,"Teleport effect","m_tele",1,0,5,v=>custom.TeleMult=v);
-            var t6=new ConfigPanel(cp,"Level start","cp_start");
-            MakeFloat(t6,"Boss chance (%)","boss_load_pct",10,0,100,v=>custom.BossLoadPct=v);
-            MakeFloat(t6,"Swarm chance (%)","swarm_load_pct",25,0,100,v=>custom.SwarmLoadPct=v);
+            MakeFloat(oddsPanel,"Tier 1 (gentle)","t_gentle",1,0,5,v=>{custom.TierMult[0]=v;});
+            MakeFloat(oddsPanel,"Tier 2 (spicy)","t_spicy",1,0,5,v=>{custom.TierMult[1]=v;});
+            MakeFloat(oddsPanel,"Tier 3 (nasty)","t_nasty",1,0,5,v=>{custom.TierMult[2]=v;});
+            MakeFloat(oddsPanel,"DIE (hellish)","t_hell",1,0,5,v=>{custom.TierMult[3]=v;});
+            MakeFloat(oddsPanel,"Boss effect","m_boss",1,0,5,v=>custom.BossMult=v);
+            MakeFloat(oddsPanel,"Swarm effect","m_swarm",1,0,5,v=>custom.SwarmMult=v);
+            MakeFloat(oddsPanel,"Teleport effect","m_tele",1,0,5,v=>custom.TeleMult=v);
+            var startPanel=new ConfigPanel(cp,"Level start","cp_start");
+            MakeFloat(startPanel,"Boss chance (%)","boss_load_pct",10,0,100,v=>custom.BossLoadPct=v);
+            MakeFloat(startPanel,"Swarm chance (%)","swarm_load_pct",25,0,100,v=>custom.SwarmLoadPct=v);
             var ep=new ConfigPanel(cp,"Effects","effects_panel");
             // Each effect gets an on/off toggle with key "fx_" plus its slug, stored in
             // effectEnabled under the effect name. nm is a new local on each pass, so each handler

@@ -235,8 +235,8 @@ namespace V1Boom
             // sample came out silent.
             float e = 0.0001f;
             float nzL = 0f, nzR = 0f;
-            float bdR = 0f;
-            float reedL = 0f, reedR = 0f, tgt = 0f;
+            float tgtR = 0f;
+            float reedL = 0f, reedR = 0f, tgtL = 0f;
             for (int i = 0; i < n; i++)
             {
                 float t = i / 44100f;
@@ -259,8 +259,8 @@ namespace V1Boom
                 c += 488.70615f * wow / 44100f;
                 float trem = 0.75f + 0.25f * Mathf.Sin(2f * Mathf.PI * 5.2f * t);
                 // The drone swells linearly from 0.35 to full level across the scare.
-                float laids = Mathf.Lerp(0.35f, 1f, ph);
-                float tone = (Mathf.Sin(a) + 0.5f * Mathf.Sin(2f * a) + Mathf.Sin(b) + 0.5f * Mathf.Sin(2f * b) + 0.7f * Mathf.Sin(c)) * 0.22f * trem * laids;
+                float swell = Mathf.Lerp(0.35f, 1f, ph);
+                float tone = (Mathf.Sin(a) + 0.5f * Mathf.Sin(2f * a) + Mathf.Sin(b) + 0.5f * Mathf.Sin(2f * b) + 0.7f * Mathf.Sin(c)) * 0.22f * trem * swell;
                 // A double thump, like a heartbeat, that speeds up as the clip goes on.
                 beat += 1f / 44100f / Mathf.Lerp(1.15f, 0.55f, ph);
                 float bp = beat % 1f;
@@ -270,11 +270,11 @@ namespace V1Boom
                 float pulse = thump * Mathf.Sin(2f * Mathf.PI * 52f * t) * 0.8f;
                 // Per-side noise whose level glides toward a new random target
                 // every 4800 samples.
-                if (i % 4800 == 0) { tgt = (float)rng.NextDouble(); tgt *= tgt; bdR = (float)rng.NextDouble(); bdR *= bdR; }
+                if (i % 4800 == 0) { tgtL = (float)rng.NextDouble(); tgtL *= tgtL; tgtR = (float)rng.NextDouble(); tgtR *= tgtR; }
                 // This is a one-pole glide at 0.0015 per sample, so each level covers about 63% of
                 // the way to its target in roughly 667 samples, or 15 ms.
-                reedL += (tgt - reedL) * 0.0015f;
-                reedR += (bdR - reedR) * 0.0015f;
+                reedL += (tgtL - reedL) * 0.0015f;
+                reedR += (tgtR - reedR) * 0.0015f;
                 float whL = (float)(rng.NextDouble() * 2.0 - 1.0);
                 float whR = (float)(rng.NextDouble() * 2.0 - 1.0);
                 // nz is a low-passed copy of the white noise, so white minus nz keeps only the
@@ -287,15 +287,15 @@ namespace V1Boom
                 float reedVR = (whR - nzR) * reedR * chop * 0.9f;
                 // Growl: falls over the first 0.45 s, then climbs again from
                 // 1 s on, with a 7 Hz wobble in its pitch.
-                float gct = Mathf.Lerp(2300f, 650f, Mathf.Clamp01(t / 0.45f));
+                float growlFall = Mathf.Lerp(2300f, 650f, Mathf.Clamp01(t / 0.45f));
                 // env is nonzero only before 0.45 s, and the phase step below picks the falling
                 // pitch while it lasts. Between 0.45 and 1 s the pitch sits at 480 Hz, but revival
                 // is still 0, so the growl is silent until it returns.
                 float env = t < 0.45f ? Mathf.Exp(-t * 3f) : 0f;
-                float gcd = Mathf.Lerp(480f, 2600f, Mathf.Pow(Mathf.Clamp01((t - 1f) / 2.4f), 1.6f));
+                float growlRise = Mathf.Lerp(480f, 2600f, Mathf.Pow(Mathf.Clamp01((t - 1f) / 2.4f), 1.6f));
                 float revival = Mathf.Clamp01((t - 1f) / 1.4f) * 0.55f;
                 float rate = 1f + 0.03f * Mathf.Sin(2f * Mathf.PI * 7f * t);
-                growlPh += 2f * Mathf.PI * (env > 0f ? gct : gcd) * rate * wow / 44100f;
+                growlPh += 2f * Mathf.PI * (env > 0f ? growlFall : growlRise) * rate * wow / 44100f;
                 // Driving tanh with 2.5 times a sine squares the wave off into a buzz without
                 // letting it exceed ±1.
                 float gr = (float)System.Math.Tanh(2.5f * Mathf.Sin(growlPh)) * (env * 0.7f + revival * 0.35f);
@@ -613,7 +613,7 @@ namespace V1Boom
                 Logger.LogInfo("Loaded custom HUD art: " + file);
                 return tex;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // Any error only costs that one box its art; the box falls back to the code-drawn
                 // panel.

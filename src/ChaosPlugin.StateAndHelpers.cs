@@ -95,7 +95,7 @@ namespace V1Boom
             public float TrialDiff = 1f;
             public int Punish = 1;
         }
-        class PresetInfo { public string Title; public Color Color; public string[] Lines; public Tuning S; }
+        class PresetInfo { public string Title; public Color Color; public string[] Lines; public Tuning Tuning; }
 
         readonly List<Effect> effects = new List<Effect>();
         readonly List<Active> actives = new List<Active>(), scheduled = new List<Active>();
@@ -167,7 +167,7 @@ namespace V1Boom
         // ---------------- reflection caches ----------------
         readonly List<MethodInfo> dmgMethods = new List<MethodInfo>();
 
-        // ---------------- freeze / frenzy / warp / music / weapon control ----------------
+        // ---------------- freeze / warp / music / backup / weapon control ----------------
         float spLastHp = -1f;
         readonly HashSet<int> frozenIds = new HashSet<int>();
         readonly List<KeyValuePair<Behaviour, bool>> frozenBeh = new List<KeyValuePair<Behaviour, bool>>();

@@ -112,7 +112,7 @@ namespace V1Boom
         private static bool sharedPainOn;
         private static bool punchMachineOn;
         private static ManualLogSource Log;
-        private Harmony dmgHarmony;
+        private Harmony harmony;
         private MethodInfo dmgPrefix;
         private bool dmgPatched;
         private static bool inExtra;
@@ -130,9 +130,9 @@ namespace V1Boom
         private List<string> angelKeys;
         private GameObject backupV2;
         private bool backupActive;
-        private ConstructorInfo warCtor;
-        private int warCtorKind;
-        private bool warCtorLooked;
+        private ConstructorInfo targetCtor;
+        private int targetCtorKind;
+        private bool targetCtorLooked;
         private UnityEngine.Object hyperCharges;
         private bool hyperLogged;
         private const int PixelLow = 4;
@@ -419,9 +419,9 @@ namespace V1Boom
         {
             // Only timed effects on the active list count here; instant effects are charged
             // through heat.
-            float post = 0f;
-            foreach (Active a in actives) post += CostOf(a.E);
-            return post;
+            float used = 0f;
+            foreach (Active a in actives) used += CostOf(a.E);
+            return used;
         }
 
         // The budget cap scales with the rage level, so higher rage allows more
@@ -725,31 +725,30 @@ namespace V1Boom
                     RerollTape();
                 }
             }
-            Keyboard k = Keyboard.current;
-            if (k != null)
+            if (kb != null)
             {
-                if (k.jKey.wasPressedThisFrame)
+                if (kb.jKey.wasPressedThisFrame)
                 {
                     autoMode = !autoMode;
                     pushAuto?.Invoke(autoMode);
                     Show(autoMode ? "CHAOS: AUTO ON" : "CHAOS: AUTO OFF", 2f);
                 }
-                if (k.lKey.wasPressedThisFrame)
+                if (kb.lKey.wasPressedThisFrame)
                 {
                     StopAll();
                     pendingFx = null;
                     scheduled.Clear();
                     Show("ALL CLEAR", 2f);
                 }
-                if (k.f9Key.wasPressedThisFrame)
+                if (kb.f9Key.wasPressedThisFrame)
                 {
                     LogPools();
                     Show("POOLS LOGGED", 2f);
                 }
                 // Dev: ctrl+shift+F10 forces the scare for timing checks.
-                if (k.f10Key.wasPressedThisFrame && k.leftCtrlKey.isPressed && k.leftShiftKey.isPressed && scareLeft <= 0f)
+                if (kb.f10Key.wasPressedThisFrame && kb.leftCtrlKey.isPressed && kb.leftShiftKey.isPressed && scareLeft <= 0f)
                     TriggerScare();
-                if (k.kKey.wasPressedThisFrame)
+                if (kb.kKey.wasPressedThisFrame)
                 {
                     Roll(true);
                     // A manual roll ends the frame early, so the timers and effects below skip
